@@ -436,7 +436,7 @@ namespace BRALEVEX.OutlookAddin.Ipc
                 return DialSubmissionResult.IntegrationUnavailable;
             }
 
-            if (ConnectionState == IpcConnectionState.Initializing)
+            if (ConnectionState == IpcConnectionState.Starting)
             {
                 return DialSubmissionResult.Initializing;
             }

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using BRALEVEX.OutlookAddin.Infrastructure;
 using BRALEVEX.OutlookAddin.Ipc;
 using BRALEVEX.OutlookAddin.Sidebar;
-using Extensibility;
+using BRALEVEX.OutlookAddin.Com;
 using Microsoft.Office.Core;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -305,7 +305,7 @@ namespace BRALEVEX.OutlookAddin
             }
         }
 
-        public void OnConnection(object application, ext_ConnectMode connectMode, object addInInstance, ref Array custom)
+        public void OnConnection(object application, ExtConnectMode connectMode, object addInInstance, ref Array custom)
         {
             try
             {
@@ -335,7 +335,7 @@ namespace BRALEVEX.OutlookAddin
             }
         }
 
-        public void OnDisconnection(ext_DisconnectMode removeMode, ref Array custom)
+        public void OnDisconnection(ExtDisconnectMode removeMode, ref Array custom)
         {
             try
             {

@@ -1,5 +1,20 @@
+using System;
+using System.Runtime.InteropServices;
+
 namespace BRALEVEX.OutlookAddin.Com
 {
+    [ComImport]
+    [Guid("B65AD801-ABAF-11D0-BB8B-00A0C90F2744")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface IDTExtensibility2
+    {
+        [DispId(1)] void OnConnection([MarshalAs(UnmanagedType.IDispatch)] object application, ExtConnectMode connectMode, [MarshalAs(UnmanagedType.IDispatch)] object addInInstance, ref Array custom);
+        [DispId(2)] void OnDisconnection(ExtDisconnectMode removeMode, ref Array custom);
+        [DispId(3)] void OnAddInsUpdate(ref Array custom);
+        [DispId(4)] void OnStartupComplete(ref Array custom);
+        [DispId(5)] void OnBeginShutdown(ref Array custom);
+    }
+
     public enum ExtConnectMode
     {
         AfterStartup = 0,

@@ -284,7 +284,7 @@ namespace BRALEVEX.OutlookAddin.Sidebar
             _ownName.Text = snapshot.OwnName;
             _connection.Text = snapshot.ConnectionLabel;
             _connectionDot.ForeColor = StatusColor(snapshot.ConnectionCode);
-            _dialButton.Enabled = snapshot.ConnectionState != SidebarConnectionState.Disconnected;
+            _dialButton.Enabled = snapshot.ConnectionState != IpcConnectionState.Unavailable;
 
             SidebarCallSnapshot call = snapshot.ActiveCall;
             _callCard.Visible = call != null;
