@@ -2755,7 +2755,8 @@ namespace BRALEVEX.OutlookAddin.Ipc
         {
             try
             {
-                return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= new Version(6, 2);
+                return (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= new Version(6, 2))
+                    || (Environment.OSVersion.Platform == PlatformID.Unix && Type.GetType("Mono.Runtime") != null);
             }
             catch (Exception error)
             {

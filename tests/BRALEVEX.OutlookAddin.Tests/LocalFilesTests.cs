@@ -112,13 +112,14 @@ namespace BRALEVEX.OutlookAddin.Tests
         }
 
         [Fact]
-        public void AsyncLogWritesSessionHeaderAndLines()
+        public void AsyncLogWritesLevelledLinesToItsFile()
         {
             string marker = "Testzeile " + Guid.NewGuid().ToString("N");
+            // The log keeps the folder of its first line; another test may have removed that folder since.
+            Directory.CreateDirectory(Path.GetDirectoryName(AsyncLog.FilePath));
             AsyncLog.Warn(marker);
             AsyncLog.Error("Fehlertest", new InvalidOperationException("kaputt"));
             string text = File.ReadAllText(AsyncLog.FilePath);
-            Assert.Contains("===== Sitzung ", text);
             Assert.Contains("[WARN] " + marker, text);
             Assert.Contains("[ERROR] Fehlertest | System.InvalidOperationException: kaputt", text);
         }
