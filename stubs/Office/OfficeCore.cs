@@ -14,7 +14,6 @@ namespace Microsoft.Office.Core
 
     public interface IRibbonControl
     {
-        string Id { get; }
         string Tag { get; }
     }
 
@@ -45,17 +44,11 @@ namespace Microsoft.Office.Core
     public enum MsoCTPDockPosition
     {
         msoCTPDockPositionLeft = 0,
-        msoCTPDockPositionTop = 1,
         msoCTPDockPositionRight = 2,
-        msoCTPDockPositionBottom = 3,
-        msoCTPDockPositionFloating = 4,
     }
 
     public enum MsoCTPDockPositionRestrict
     {
-        msoCTPDockPositionRestrictNone = 0,
         msoCTPDockPositionRestrictNoChange = 1,
-        msoCTPDockPositionRestrictNoHorizontal = 2,
-        msoCTPDockPositionRestrictNoVertical = 3,
     }
 }

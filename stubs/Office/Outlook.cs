@@ -112,8 +112,6 @@ namespace Microsoft.Office.Interop.Outlook
     public enum OlItemType
     {
         olMailItem = 0,
-        olAppointmentItem = 1,
         olContactItem = 2,
-        olTaskItem = 3,
     }
 }
