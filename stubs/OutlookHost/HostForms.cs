@@ -129,6 +129,7 @@ namespace OutlookHost
             inspector.SelectedText = () => body.SelectedText;
             var menu = new ContextMenuStrip();
             ExplorerForm.AddEntries(menu, ribbon, "ContextMenuText");
+            body.ContextMenu = null; // Mono: the TextBox's own menu would hide the strip
             body.ContextMenuStrip = menu;
             Controls.Add(body);
             Size = new Size(640, 480);

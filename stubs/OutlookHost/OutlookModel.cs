@@ -41,7 +41,6 @@ namespace OutlookHost
         public NameSpace Session { get { return _session; } }
         public Explorers Explorers { get { return _explorers; } }
         public IList<HostFolder> RootFolders { get { return _session.Roots; } }
-        public int ExplorerCount { get { return _explorers.List.Count; } }
 
         public Explorer ActiveExplorer() { return _activeExplorer; }
         public Inspector ActiveInspector() { return _activeInspector; }

@@ -29,6 +29,7 @@ namespace OutlookHost
         readonly Dictionary<string, HostRibbon> _itemRibbons = new Dictionary<string, HostRibbon>();
         object _addIn;
         HostRibbon _explorerRibbon;
+        int _windows;
 
         public OutlookSession(HostApplication application)
         {
@@ -57,12 +58,8 @@ namespace OutlookHost
             while (folder != null && folder.ItemList.Count == 0 && folder.Children.Count > 0) folder = folder.Children[0];
             HostExplorer explorer = _application.OpenExplorer(folder);
             var form = new ExplorerForm(this, _application, explorer, _explorerRibbon);
-            form.FormClosed += delegate
-            {
-                _application.CloseExplorer(explorer);
-                if (_application.ExplorerCount == 0) ExitThread();
-            };
-            form.Show();
+            form.FormClosed += delegate { _application.CloseExplorer(explorer); };
+            Show(form);
         }
 
         internal void OpenInspectorWindow(object item)
@@ -74,7 +71,15 @@ namespace OutlookHost
                 ribbon = new HostRibbon(_addIn, ribbonId);
                 _itemRibbons[ribbonId] = ribbon;
             }
-            new InspectorForm(_application, _application.OpenInspector(item), ribbon).Show();
+            Show(new InspectorForm(_application, _application.OpenInspector(item), ribbon));
+        }
+
+        // Outlook runs on while any of its windows is open, explorer or item window, and ends with the last one.
+        void Show(Forms.Form form)
+        {
+            _windows++;
+            form.FormClosed += delegate { if (--_windows == 0) ExitThread(); };
+            form.Show();
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using BRALEVEX.OutlookAddin.Com;
@@ -185,21 +184,22 @@ namespace BRALEVEX.OutlookAddin.Tests
         [Fact]
         public void J6_IncomingCallWithoutSidebarShowsThePopupUntilTheCallEnds()
         {
-            _app.OpenExplorer(Folder("Posteingang"));
-            Start(false);
-            // The IPC client raises these events; no desktop app runs here, so the test raises them the same way.
-            Raise("IpcClientOnIncomingCallReceived", new IncomingCallEventArgs("call-1", "+49301234567", "Jonas Keller"));
-            Func<IncomingCallForm> popup = () => Application.OpenForms.OfType<IncomingCallForm>().SingleOrDefault();
-            Pump(() => popup() != null && popup().Visible);
-            Assert.Equal("call-1", popup().CallId);
+            using (var desktop = new DesktopAppProcess())
+            {
+                _app.OpenExplorer(Folder("Posteingang"));
+                Start(false);
+                Pump(() => _addIn.GetConnectionLabel(null) == "Status: verbunden");
+                desktop.Type("incoming 040556677");
+                Func<IncomingCallForm> popup = () => Application.OpenForms.OfType<IncomingCallForm>().SingleOrDefault();
+                Pump(() => popup() != null && popup().Visible);
 
-            Raise("IpcClientOnCallStateChanged", new CallStateEventArgs("call-1", "ended", "+49301234567", "Jonas Keller"));
-            Pump(() => popup() == null);
-        }
-
-        void Raise(string handler, EventArgs eventArgs)
-        {
-            typeof(AddIn).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_addIn, new object[] { null, eventArgs });
+                int mark = desktop.Mark;
+                Descendants(popup()).OfType<Button>().Single(b => b.Text == "Annehmen").PerformClick();
+                desktop.WaitForLine(mark, "<- answerCall");
+                desktop.Type("hangup");
+                Pump(() => popup() == null);
+                Stop();
+            }
         }
 
         [Fact]

@@ -187,7 +187,9 @@ test('J12: contacts are searched, listed by letter, called, created, edited and 
   page.take();
   page.click('Kontakte');
   assert.deepEqual(page.take(), [{ type: 'requestContacts', query: '' }, { type: 'requestContactsMeta' }]);
-  page.send(Object.assign({ contactsLoaded: true, contactsTotal: 1, contacts: [CONTACT] }, META));
+  page.send({ contactsLoaded: true, contactsTotal: 1, contacts: [CONTACT] });
+  assert.equal(page.button('Löschen').disabled, true);
+  page.send(META);
   assert.equal(page.text('#contactList .letter'), 'K');
   page.click('☎ Mobil: 0171 555');
   assert.deepEqual(page.take(), [{ type: 'dial', number: '0171 555' }]);
@@ -197,7 +199,9 @@ test('J12: contacts are searched, listed by letter, called, created, edited and 
   page.type('#f_nachname', ' Lenz ');
   page.type('#formNumbers input', '0302 99');
   page.click('Speichern');
-  const [create] = page.take();
+  page.click('Speichern');
+  const [create, twice] = page.take();
+  assert.equal(twice, undefined);
   assert.equal(create.type, 'createContact');
   assert.match(create.requestToken, GUID);
   assert.deepEqual(create.contact, { anrede: 'frau', vorname: '', nachname: 'Lenz', firma: '', email: '', strasse: '',
@@ -218,6 +222,9 @@ test('J12: contacts are searched, listed by letter, called, created, edited and 
   assert.deepEqual(update.contact, { anrede: 'herr', vorname: 'Paul', nachname: 'Krämer', firma: 'Krämer GmbH',
     email: 'paul@kraemer.de', strasse: 'Hauptstr. 1', plz: '10115', ort: 'Potsdam', notizen: '',
     numbers: [{ typ: 'mobil', nummer: '0171 555' }] });
+  assert.equal(page.button('Löschen').disabled, true);
+  page.send({ contactWriteToken: update.requestToken, contactWriteState: 'success' });
+  assert.deepEqual(page.take(), [{ type: 'requestContacts', query: '' }]);
 
   page.click('Löschen');
   assert.deepEqual(page.take(), []);
