@@ -648,6 +648,10 @@ namespace BRALEVEX.OutlookAddin.Ipc
                         _queuedContactsQuery = query;
                         _hasQueuedContactsQuery = true;
                     }
+                    else
+                    {
+                        _hasQueuedContactsQuery = false;
+                    }
                     return true;
                 }
 
@@ -1883,7 +1887,7 @@ namespace BRALEVEX.OutlookAddin.Ipc
                         _chatMessagesLoaded = true;
                         break;
                     case "requestContacts":
-                        if (!string.Equals(_contactsQuery, GetString(request.Payload, "query"), StringComparison.Ordinal))
+                        if (_contactsQuery.Length != 0 && !string.Equals(_contactsQuery, GetString(request.Payload, "query"), StringComparison.Ordinal))
                         {
                             return;
                         }

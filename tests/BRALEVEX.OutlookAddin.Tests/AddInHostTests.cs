@@ -20,7 +20,7 @@ namespace BRALEVEX.OutlookAddin.Tests
             {""name"":""Posteingang"",""type"":""mail"",""items"":[
                 {""Subject"":""Rückruf"",""Body"":""Bitte ruf mich an: +49 30 1234567.""},
                 {""Subject"":""Zwei Nummern"",""Body"":""Büro 030 7654321, mobil 0171 5558899.""},
-                {""Subject"":""Termin am 12.03.2025"",""Body"":""Treffen am 12.03.2025.""}]},
+                {""Subject"":""Termin am 12.03.2025"",""Body"":""Treffen am 12.03.2025 14:30 Uhr.""}]},
             {""name"":""Kontakte"",""type"":""contacts"",""items"":[
                 {""FullName"":""Jonas Keller"",""MobileTelephoneNumber"":""+49 171 2223344"",""BusinessTelephoneNumber"":""+49 30 1234567""},
                 {""FullName"":"""",""CompanyName"":""Stadtwerke Nord"",""CompanyMainTelephoneNumber"":""0800 1112233""},

@@ -231,6 +231,8 @@ namespace BRALEVEX.OutlookAddin.Tests
                     "Weg 1", "20095", "Hamburg", string.Empty, new List<ContactNumberInput> { new ContactNumberInput(type, "040 1234500") });
 
                 Write(client, token => client.CreateContact(input("Zettelmann"), token), "success");
+                Assert.True(client.RequestContacts("zettelmann"));
+                Assert.True(client.RequestContacts("xq"));
                 ContactSnapshotEntry created = Assert.Single(Search(client, "zettelmann"));
                 Assert.Equal("Testa Zettelmann", created.Name);
                 Assert.Equal("Probe AG", created.Company);

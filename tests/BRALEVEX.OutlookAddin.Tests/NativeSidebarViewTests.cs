@@ -112,7 +112,9 @@ namespace BRALEVEX.OutlookAddin.Tests
             Assert.NotNull(Find<Label>("Gehalten"));
             Assert.False(accept.Visible);
             Click(Find<Button>("Auflegen"));
-            Click(Find<Button>("×"));
+            Button hide = Find<Button>("×");
+            Assert.InRange(hide.Right, hide.Width, hide.Parent.ClientSize.Width);
+            Click(hide);
             Assert.Equal(new[] { "answer c1", "reject c1", "hangup", "hide" }, _calls);
         }
 

@@ -180,6 +180,8 @@ test('J11: chat lists conversations, opens one, shows its messages and sends', (
   page.type('#chatInput', 'Bis gleich');
   page.click('Senden');
   assert.deepEqual(page.take(), [{ type: 'sendChat', peerExtension: '22', body: 'Bis gleich' }]);
+  page.send({ sessionRevision: 2, chatMessagesPeerExtension: '', chatMessagesLoaded: false });
+  assert.deepEqual(page.take(), [{ type: 'requestChatConversations' }, { type: 'openChat', peerExtension: '22' }]);
 });
 
 test('J12: contacts are searched, listed by letter, called, created, edited and deleted', () => {
@@ -187,10 +189,11 @@ test('J12: contacts are searched, listed by letter, called, created, edited and 
   page.take();
   page.click('Kontakte');
   assert.deepEqual(page.take(), [{ type: 'requestContacts', query: '' }, { type: 'requestContactsMeta' }]);
-  page.send({ contactsLoaded: true, contactsTotal: 1, contacts: [CONTACT] });
+  const digitName = Object.assign({}, CONTACT, { id: '8', name: '3M', sortLastName: '3M', letter: '#' });
+  page.send({ contactsLoaded: true, contactsTotal: 2, contacts: [digitName, CONTACT] });
   assert.equal(page.button('Löschen').disabled, true);
   page.send(META);
-  assert.equal(page.text('#contactList .letter'), 'K');
+  assert.deepEqual([...page.doc.querySelectorAll('#contactList .letter')].map((letter) => letter.textContent), ['K', '#']);
   page.click('☎ Mobil: 0171 555');
   assert.deepEqual(page.take(), [{ type: 'dial', number: '0171 555' }]);
 

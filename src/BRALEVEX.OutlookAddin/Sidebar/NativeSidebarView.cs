@@ -96,6 +96,7 @@ namespace BRALEVEX.OutlookAddin.Sidebar
             _hideButton.FlatAppearance.BorderSize = 0;
             _hideButton.Click += delegate { if (_hide != null) _hide(); };
             _header.Controls.AddRange(new Control[] { _ownName, _connectionDot, _connection, _hideButton });
+            _header.Resize += delegate { _hideButton.Left = _header.ClientSize.Width - _hideButton.Width - 12; };
 
             _compatibilityNotice = new Label
             {

@@ -480,7 +480,7 @@ namespace BRALEVEX.OutlookAddin
     internal static class PhoneNumberResolver
     {
         const string CandidatePatternText = @"(?<![\p{L}\p{N}])(?:\+|00)?\d[\d\s()./\-]{1,24}\d(?![\p{L}\p{N}])";
-        const string DatePatternText = @"^\s*\d{1,2}[./-]\d{1,2}[./-]\d{2,4}\s*$";
+        const string DatePatternText = @"^\s*\d{1,2}[./-]\d{1,2}[./-]\d{2,4}(\s+\d{1,2})?\s*$";
         static System.Lazy<System.Text.RegularExpressions.Regex> _candidatePattern;
         static System.Lazy<System.Text.RegularExpressions.Regex> _datePattern;
 
