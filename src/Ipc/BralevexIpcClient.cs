@@ -756,10 +756,16 @@ namespace BRALEVEX.OutlookAddin.Ipc
 
         private bool StartContactWrite(string type, long id, ContactInput contact, string requestToken)
         {
-            if (!CanStartContactWrite(requestToken) ||
-                !IsValidContactInput(contact) || (type == "updateContact" && (id < 0 || id > MaximumJavaScriptInteger)))
+            if (!CanStartContactWrite(requestToken))
             {
                 return false;
+            }
+
+            if (!IsValidContactInput(contact) || (type == "updateContact" && (id < 0 || id > MaximumJavaScriptInteger)))
+            {
+                MarkContactWritePending(requestToken);
+                CompleteContactWrite(requestToken, "INVALID_CONTACT");
+                return true;
             }
 
             var payload = new Dictionary<string, object> { { "contact", CreateContactPayload(contact) } };

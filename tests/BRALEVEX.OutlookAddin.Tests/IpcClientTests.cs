@@ -230,6 +230,9 @@ namespace BRALEVEX.OutlookAddin.Tests
                 Func<string, ContactInput> input = lastName => new ContactInput(salutation, "Testa", lastName, "Probe AG", "testa@probe.example",
                     "Weg 1", "20095", "Hamburg", string.Empty, new List<ContactNumberInput> { new ContactNumberInput(type, "040 1234500") });
 
+                Write(client, token => client.CreateContact(new ContactInput(salutation, "Max", "Muster", "", "max@firma", "", "", "", "",
+                    new List<ContactNumberInput> { new ContactNumberInput(type, "040 1") }), token), "error");
+                Assert.Equal("INVALID_CONTACT", client.ContactWriteErrorCode);
                 Write(client, token => client.CreateContact(input("Zettelmann"), token), "success");
                 Assert.True(client.RequestContacts("zettelmann"));
                 Assert.True(client.RequestContacts("xq"));
