@@ -1,4 +1,4 @@
-// Tests of the sidebar page src/OutlookAddin/Sidebar/Web/index.html. jsdom and the window.chrome.webview
+// Tests of the sidebar page src/Sidebar/Web/index.html. jsdom and the window.chrome.webview
 // stand-in below play the WebView2 host as BralevexSidebarControl drives it: snapshots as CreateWebPayload
 // builds them go in, the strings the page posts are what CoreOnWebMessageReceived reads.
 'use strict';
@@ -8,7 +8,7 @@ const fs = require('node:fs');
 const path = require('node:path');
 const { JSDOM } = require('jsdom');
 
-const html = fs.readFileSync(path.join(__dirname, '../../src/OutlookAddin/Sidebar/Web/index.html'), 'utf8');
+const html = fs.readFileSync(path.join(__dirname, '../../src/Sidebar/Web/index.html'), 'utf8');
 const GUID = /^[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}$/;
 
 function snapshot(fields) {
