@@ -61,69 +61,14 @@ namespace BRALEVEX.OutlookAddin
                 AsyncLog.Info("GetCustomUI angefragt fuer " + (ribbonId ?? "<null>") + ".");
                 if (string.Equals(ribbonId, "Microsoft.Outlook.Explorer", StringComparison.Ordinal))
                 {
-                    return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" +
-                        "<customUI xmlns=\"http://schemas.microsoft.com/office/2009/07/customui\" onLoad=\"OnRibbonLoad\">\r\n" +
-                        "  <ribbon>\r\n" +
-                        "    <tabs>\r\n" +
-                        "      <tab idMso=\"TabMail\">\r\n" +
-                        "        <group id=\"BralevexGroup\" label=\"Hosted by: YOU.\">\r\n" +
-                        "          <toggleButton id=\"BralevexSidebarToggle\"\r\n" +
-                        "                        label=\"BRALEVEX\"\r\n" +
-                        "                        size=\"large\"\r\n" +
-                        "                        tag=\"bralevex-32\"\r\n" +
-                        "                        getImage=\"GetRibbonImage\"\r\n" +
-                        "                        screentip=\"BRALEVEX-Seitenleiste ein- oder ausblenden\"\r\n" +
-                        "                        supertip=\"Zeigt die BRALEVEX-Seitenleiste mit Kollegen, Anrufliste, Chat und Kontakten im aktiven Outlook-Fenster.\"\r\n" +
-                        "                        getPressed=\"GetSidebarPressed\"\r\n" +
-                        "                        onAction=\"OnToggleSidebar\" />\r\n" +
-                        "        </group>\r\n" +
-                        "      </tab>\r\n" +
-                        "    </tabs>\r\n" +
-                        "  </ribbon>\r\n" +
-                        "  <contextMenus>\r\n" +
-                        "    <contextMenu idMso=\"ContextMenuMailItem\">\r\n" +
-                        "      <button id=\"BralevexMailContextDial\"\r\n" +
-                        "              label=\"Mit BRALEVEX anrufen\"\r\n" +
-                        "              onAction=\"OnContextDial\" />\r\n" +
-                        "    </contextMenu>\r\n" +
-                        "    <contextMenu idMso=\"ContextMenuContactItem\">\r\n" +
-                        "      <button id=\"BralevexContactContextDial\"\r\n" +
-                        "              label=\"Mit BRALEVEX anrufen\"\r\n" +
-                        "              onAction=\"OnContextDial\" />\r\n" +
-                        "    </contextMenu>\r\n" +
-                        "    <contextMenu idMso=\"ContextMenuText\">\r\n" +
-                        "      <button id=\"BralevexTextContextDial\"\r\n" +
-                        "              label=\"Mit BRALEVEX anrufen\"\r\n" +
-                        "              onAction=\"OnContextDial\" />\r\n" +
-                        "    </contextMenu>\r\n" +
-                        "  </contextMenus>\r\n" +
-                        "</customUI>";
+                    return RibbonXml.Explorer;
                 }
 
                 if (string.Equals(ribbonId, "Microsoft.Outlook.Mail.Read", StringComparison.Ordinal) ||
                     string.Equals(ribbonId, "Microsoft.Outlook.Mail.Compose", StringComparison.Ordinal) ||
                     string.Equals(ribbonId, "Microsoft.Outlook.Contact", StringComparison.Ordinal))
                 {
-                    return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" +
-                        "<customUI xmlns=\"http://schemas.microsoft.com/office/2009/07/customui\">\r\n" +
-                        "  <contextMenus>\r\n" +
-                        "    <contextMenu idMso=\"ContextMenuMailItem\">\r\n" +
-                        "      <button id=\"BralevexMailContextDial\"\r\n" +
-                        "              label=\"Mit BRALEVEX anrufen\"\r\n" +
-                        "              onAction=\"OnContextDial\" />\r\n" +
-                        "    </contextMenu>\r\n" +
-                        "    <contextMenu idMso=\"ContextMenuContactItem\">\r\n" +
-                        "      <button id=\"BralevexContactContextDial\"\r\n" +
-                        "              label=\"Mit BRALEVEX anrufen\"\r\n" +
-                        "              onAction=\"OnContextDial\" />\r\n" +
-                        "    </contextMenu>\r\n" +
-                        "    <contextMenu idMso=\"ContextMenuText\">\r\n" +
-                        "      <button id=\"BralevexTextContextDial\"\r\n" +
-                        "              label=\"Mit BRALEVEX anrufen\"\r\n" +
-                        "              onAction=\"OnContextDial\" />\r\n" +
-                        "    </contextMenu>\r\n" +
-                        "  </contextMenus>\r\n" +
-                        "</customUI>";
+                    return RibbonXml.Item;
                 }
 
                 return null;

@@ -606,11 +606,11 @@ namespace BRALEVEX.OutlookAddin
             normalized = null;
             if (string.IsNullOrWhiteSpace(value)) return false;
             var trimmed = value.Trim();
-            var hasPlus = trimmed.StartsWith("+", StringComparison.Ordinal) || trimmed.StartsWith("00", StringComparison.Ordinal);
+            var hasInternationalPrefix = trimmed.StartsWith("+", StringComparison.Ordinal) || trimmed.StartsWith("00", StringComparison.Ordinal);
             var digits = System.Text.RegularExpressions.Regex.Replace(trimmed, "\\D", string.Empty);
-            if (hasPlus && trimmed.StartsWith("00", StringComparison.Ordinal) && digits.StartsWith("00", StringComparison.Ordinal)) digits = digits.Substring(2);
+            if (hasInternationalPrefix && trimmed.StartsWith("00", StringComparison.Ordinal) && digits.StartsWith("00", StringComparison.Ordinal)) digits = digits.Substring(2);
             if (digits.Length < minimumDigits || digits.Length > 15) return false;
-            normalized = hasPlus ? "+" + digits : digits;
+            normalized = hasInternationalPrefix ? "+" + digits : digits;
             return true;
         }
 

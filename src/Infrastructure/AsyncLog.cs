@@ -9,7 +9,7 @@ namespace BRALEVEX.OutlookAddin.Infrastructure
 {
     /// <summary>
     /// Falllogger fuer Sidebar-Abstuerze ganz ohne laufenden Debugger.
-    /// Schreibt nach <c>%LOCALAPPDATA%\FRANZFON\outlook-addin.log</c>, ersatzweise
+    /// Schreibt nach <c>%LOCALAPPDATA%\BRALEVEX\outlook-addin.log</c>, ersatzweise
     /// in das Temp-Verzeichnis. Fehlschlaege bleiben bewusst stumm, ein
     /// Diagnose-Tool darf den Host nicht mitreissen.
     /// </summary>

@@ -1,11 +1,5 @@
 using System;
-using System.Windows.Forms;
 using System.Runtime.InteropServices;
-using System.Web.Script.Serialization;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using BRALEVEX.OutlookAddin.Infrastructure;
-using BRALEVEX.OutlookAddin.Ipc;
 
 namespace BRALEVEX.OutlookAddin.Sidebar
 {

@@ -488,7 +488,7 @@ namespace BRALEVEX.OutlookAddin.Sidebar
             Color input = dark ? Color.FromArgb(8, 16, 25) : Color.White;
             Color accent = dark ? Color.FromArgb(79, 209, 197) : Color.FromArgb(10, 107, 98);
             Color accentText = dark ? Color.FromArgb(7, 13, 22) : Color.White;
-            Color dangerText = dark ? Color.FromArgb(228, 106, 106) : Color.FromArgb(207, 68, 68);
+            Color danger = dark ? Color.FromArgb(228, 106, 106) : Color.FromArgb(207, 68, 68);
 
             BackColor = background;
             ForeColor = text;
@@ -512,7 +512,7 @@ namespace BRALEVEX.OutlookAddin.Sidebar
             _dialButton.ForeColor = accentText;
             _acceptButton.BackColor = accent;
             _acceptButton.ForeColor = accentText;
-            _hangupButton.BackColor = dangerText;
+            _hangupButton.BackColor = danger;
             _hangupButton.ForeColor = Color.White;
             _callState.ForeColor = muted;
             _historyInfo.ForeColor = dark ? Color.FromArgb(90, 107, 128) : Color.FromArgb(95, 114, 134);
