@@ -2053,10 +2053,13 @@ namespace BRALEVEX.OutlookAddin.Ipc
                     signal = _readySignal.Task;
                 }
 
-                Task winner = await Task.WhenAny(signal, Task.Delay(Timeout.Infinite, token)).ConfigureAwait(false);
-                if (winner != signal)
+                using (var wait = CancellationTokenSource.CreateLinkedTokenSource(token))
                 {
-                    token.ThrowIfCancellationRequested();
+                    Task winner = await Task.WhenAny(signal, Task.Delay(Timeout.Infinite, wait.Token)).ConfigureAwait(false);
+                    if (winner != signal)
+                    {
+                        token.ThrowIfCancellationRequested();
+                    }
                 }
             }
         }
