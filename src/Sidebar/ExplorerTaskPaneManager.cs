@@ -141,6 +141,7 @@ namespace BRALEVEX.OutlookAddin.Sidebar
         {
             if (explorer == null || FindPane(explorer) != null) return;
             CustomTaskPane taskPane = null;
+            ExplorerPaneHost pane = null;
             try
             {
                 taskPane = _factory.CreateCTP(
@@ -150,7 +151,7 @@ namespace BRALEVEX.OutlookAddin.Sidebar
                 BralevexSidebarControl control = taskPane.ContentControl as BralevexSidebarControl;
                 if (control == null)
                     throw new InvalidOperationException("Office konnte das BRALEVEX-Seitenleisten-Control nicht laden.");
-                ExplorerPaneHost pane = new ExplorerPaneHost(
+                pane = new ExplorerPaneHost(
                     explorer,
                     taskPane,
                     control,
@@ -168,6 +169,7 @@ namespace BRALEVEX.OutlookAddin.Sidebar
             }
             catch
             {
+                if (pane != null) _panes.Remove(pane);
                 if (taskPane != null)
                 {
                     try { taskPane.Delete(); } catch { }

@@ -634,6 +634,18 @@ namespace BRALEVEX.OutlookAddin.Sidebar
             ApplyTheme(dark);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _avatar.Font.Dispose();
+                _name.Font.Dispose();
+                _callIcon.Font.Dispose();
+            }
+
+            base.Dispose(disposing);
+        }
+
         internal void ApplyTheme(bool dark)
         {
             _dark = dark;

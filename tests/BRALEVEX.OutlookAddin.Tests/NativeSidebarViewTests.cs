@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -74,6 +75,10 @@ namespace BRALEVEX.OutlookAddin.Tests
 
             Click(rows[1]);
             Assert.Equal(new[] { "dial 11" }, _calls);
+
+            Font[] rowFonts = All(rows[0]).Select(control => control.Font).Where(font => font != _view.Font).ToArray();
+            _view.ApplySnapshot(Snapshot(IpcConnectionState.Connected, null, new PresenceSnapshotEntry("1", "11", "anna Berg", "away")));
+            Assert.All(rowFonts, font => Assert.Throws<ArgumentException>(() => font.ToHfont()));
         }
 
         [Fact]
